@@ -1,0 +1,8 @@
+using System.Web;
+
+namespace CQL.Models
+{
+    public class Common
+    {
+    }
+}
