@@ -93,7 +93,10 @@ class Session
                 else if (type == 0x06) Respond(0xFD, w => { }, 0x20); // ATTENTION
             }
         }
-        catch (Exception e) when (e is EndOfStreamException || e is IOException) { }
+        catch (Exception e)
+        {
+            if (e is not (EndOfStreamException or IOException)) Console.Error.WriteLine(e);
+        }
         finally
         {
             conn?.Dispose();
@@ -188,10 +191,10 @@ class Session
         string name = length == 0xFFFF ? null : Encoding.Unicode.GetString(r.ReadBytes(length * 2));
         int id = length == 0xFFFF ? r.ReadUInt16() : 0;
         r.ReadUInt16(); // option flags
-        var ps = new List<Param>();
-        while (r.BaseStream.Position < r.BaseStream.Length) ps.Add(ReadParam(r));
         Respond(0xFE, w =>
         {
+            var ps = new List<Param>();
+            while (r.BaseStream.Position < r.BaseStream.Length) ps.Add(ReadParam(r));
             if (name != null) Procedure(w, name, ps);
             else if (id == 10) Execute(w, (string)ps[0].Value, ps.Skip(2).ToList(), 0xFF); // sp_executesql
             else throw new NotSupportedException($"RPC {id}");
