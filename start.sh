@@ -8,7 +8,7 @@ dotnet build -v q --nologo src
 dotnet build -v q --nologo stubs/SqlServer
 
 service postgresql start
-runuser -u postgres -- psql -qc "ALTER USER postgres PASSWORD '$PGPASSWORD'"
+runuser -u postgres -- psql -h /var/run/postgresql -qc "ALTER USER postgres PASSWORD '$PGPASSWORD'"
 for db in master CQL; do
     psql -d postgres -tAc "SELECT 1 FROM pg_database WHERE datname = '$db'" | grep -q 1 || createdb "$db"
 done

@@ -21,7 +21,7 @@ namespace CQL.Controllers
         {
             string dbconnstr = string.Empty;
             dbconnstr = ed.Decrypt(sample);
-            SqlConnection sqlcon = new SqlConnection(dbconnstr);
+            using SqlConnection sqlcon = new SqlConnection(dbconnstr);
             if (sqlcon.State == ConnectionState.Closed)
             {
                 sqlcon.Open();
@@ -67,7 +67,7 @@ namespace CQL.Controllers
             string dbconnstr = string.Empty;
 
             dbconnstr = ed.Decrypt(sample);
-            SqlConnection sqlcon = new SqlConnection(dbconnstr);
+            using SqlConnection sqlcon = new SqlConnection(dbconnstr);
             if (sqlcon.State == ConnectionState.Closed)
             {
                 sqlcon.Open();
@@ -114,7 +114,7 @@ namespace CQL.Controllers
 
             dbconnstr = ed.Decrypt(sample);
 
-            SqlConnection sqlcon = new SqlConnection(dbconnstr);
+            using SqlConnection sqlcon = new SqlConnection(dbconnstr);
             if (sqlcon.State == ConnectionState.Closed)
             {
                 sqlcon.Open();
@@ -161,7 +161,7 @@ namespace CQL.Controllers
 
             dbconnstr = ed.Decrypt(sample);
 
-            SqlConnection sqlcon = new SqlConnection(dbconnstr);
+            using SqlConnection sqlcon = new SqlConnection(dbconnstr);
             if (sqlcon.State == ConnectionState.Closed)
             {
                 sqlcon.Open();
@@ -206,7 +206,7 @@ namespace CQL.Controllers
             string dbconnstr = string.Empty;
 
             dbconnstr = ed.Decrypt(sample);
-            SqlConnection sqlcon = new SqlConnection(dbconnstr);
+            using SqlConnection sqlcon = new SqlConnection(dbconnstr);
             if (sqlcon.State == ConnectionState.Closed)
             {
                 sqlcon.Open();
@@ -252,7 +252,7 @@ namespace CQL.Controllers
         {
             string dbconnstr = string.Empty;
             dbconnstr = ed.Decrypt(sample);
-            SqlConnection sqlcon = new SqlConnection(dbconnstr);
+            using SqlConnection sqlcon = new SqlConnection(dbconnstr);
             if (sqlcon.State == ConnectionState.Closed)
             {
                 sqlcon.Open();
@@ -299,7 +299,7 @@ namespace CQL.Controllers
 
             dbconnstr = ed.Decrypt(sample);
 
-            SqlConnection sqlcon = new SqlConnection(dbconnstr);
+            using SqlConnection sqlcon = new SqlConnection(dbconnstr);
             if (sqlcon.State == ConnectionState.Closed)
             {
                 sqlcon.Open();
@@ -350,7 +350,7 @@ namespace CQL.Controllers
             {
                 string dbconnstr = string.Empty;
                 dbconnstr = ed.Decrypt(sample);
-                SqlConnection sqlcon = new SqlConnection(dbconnstr);
+                using SqlConnection sqlcon = new SqlConnection(dbconnstr);
                 if (sqlcon.State == ConnectionState.Closed)
                 {
                     sqlcon.Open();

@@ -19,7 +19,7 @@ namespace CQL.Controllers
         {
             string Conn_Str = string.Empty;
             Conn_Str = ConfigurationManager.AppSettings["conn"];
-            SqlConnection con = new SqlConnection(Conn_Str);
+            using SqlConnection con = new SqlConnection(Conn_Str);
             SqlCommand cmd = new SqlCommand();
             if ((con.State == System.Data.ConnectionState.Closed))
             {
@@ -69,7 +69,7 @@ namespace CQL.Controllers
         {
             string Conn_Str = string.Empty;
             Conn_Str = ConfigurationManager.AppSettings["conn"];
-            SqlConnection con = new SqlConnection(Conn_Str);
+            using SqlConnection con = new SqlConnection(Conn_Str);
             SqlCommand cmd = new SqlCommand();
             if ((con.State == System.Data.ConnectionState.Closed))
             {
@@ -117,7 +117,7 @@ namespace CQL.Controllers
         {
             string Conn_Str = string.Empty;
             Conn_Str = ConfigurationManager.AppSettings["conn"];
-            SqlConnection con = new SqlConnection(Conn_Str);
+            using SqlConnection con = new SqlConnection(Conn_Str);
             if ((con.State == System.Data.ConnectionState.Closed))
             {
                 con.Open();
@@ -175,7 +175,7 @@ namespace CQL.Controllers
         {
             string Conn_Str = string.Empty;
             Conn_Str = ConfigurationManager.AppSettings["conn"];
-            SqlConnection con = new SqlConnection(Conn_Str);
+            using SqlConnection con = new SqlConnection(Conn_Str);
             SqlCommand cmd = new SqlCommand();
             if ((con.State == System.Data.ConnectionState.Closed))
             {
@@ -224,7 +224,7 @@ namespace CQL.Controllers
         {
             string Conn_Str = string.Empty;
             Conn_Str = ConfigurationManager.AppSettings["conn"];
-            SqlConnection con = new SqlConnection(Conn_Str);
+            using SqlConnection con = new SqlConnection(Conn_Str);
             SqlCommand cmd = new SqlCommand();
             if ((con.State == System.Data.ConnectionState.Closed))
             {
@@ -275,7 +275,7 @@ namespace CQL.Controllers
         {
             string Conn_Str = string.Empty;
             Conn_Str = ConfigurationManager.AppSettings["conn"];
-            SqlConnection con = new SqlConnection(Conn_Str);
+            using SqlConnection con = new SqlConnection(Conn_Str);
             SqlCommand cmd = new SqlCommand();
             if ((con.State == System.Data.ConnectionState.Closed))
             {
@@ -321,7 +321,7 @@ namespace CQL.Controllers
         {
             string Conn_Str = string.Empty;
             Conn_Str = ConfigurationManager.AppSettings["conn"];
-            SqlConnection con = new SqlConnection(Conn_Str);
+            using SqlConnection con = new SqlConnection(Conn_Str);
             if ((con.State == System.Data.ConnectionState.Closed))
             {
                 con.Open();
@@ -380,7 +380,7 @@ namespace CQL.Controllers
         {
             string Conn_Str = string.Empty;
             Conn_Str = ConfigurationManager.AppSettings["conn"];
-            SqlConnection con = new SqlConnection(Conn_Str);
+            using SqlConnection con = new SqlConnection(Conn_Str);
             SqlCommand cmd = new SqlCommand();
             if ((con.State == System.Data.ConnectionState.Closed))
             {
@@ -429,7 +429,7 @@ namespace CQL.Controllers
         {
             string Conn_Str = string.Empty;
             Conn_Str = ConfigurationManager.AppSettings["conn"];
-            SqlConnection con = new SqlConnection(Conn_Str);
+            using SqlConnection con = new SqlConnection(Conn_Str);
             SqlCommand cmd = new SqlCommand();
             if ((con.State == System.Data.ConnectionState.Closed))
             {
@@ -482,8 +482,8 @@ namespace CQL.Controllers
         [HttpGet]
         public IHttpActionResult IsValidEmailAddress(string s)
         {
-            string validateEmailExpression = @"[a-z0-9!#$%&'*+/=?^_`{|}~-]+(?:\.[a-z0-9!#$%&'*+/=?^_`{|}~-]+)*@(?:[a-z0-9](?:[a-z0-9-]*[a-z0-9])?\.)+[a-z0-9](?:[a-z0-9-]*[a-z0-9])?";
-            return Ok(Regex.IsMatch(s, validateEmailExpression));
+            string validateEmailExpression = @"^[a-z0-9!#$%&'*+/=?^_`{|}~-]+(?:\.[a-z0-9!#$%&'*+/=?^_`{|}~-]+)*@(?:[a-z0-9](?:[a-z0-9-]*[a-z0-9])?\.)+[a-z0-9](?:[a-z0-9-]*[a-z0-9])?$";
+            return Ok(Regex.IsMatch(s, validateEmailExpression, RegexOptions.IgnoreCase));
         }
 
         [HttpGet]
@@ -491,7 +491,7 @@ namespace CQL.Controllers
         {
             string Conn_Str = string.Empty;
             Conn_Str = ConfigurationManager.AppSettings["conn"];
-            SqlConnection con = new SqlConnection(Conn_Str);
+            using SqlConnection con = new SqlConnection(Conn_Str);
             if ((con.State == System.Data.ConnectionState.Closed))
             {
                 con.Open();

@@ -19,9 +19,10 @@ static class Api
 
     public static async Task<JsonElement> Get(string action, params string[] query) => (await Send(action, null, query)).Json;
 
-    // `sample` of the Lists actions: the Base64 of a connection string to the SQL Server stand-in.
+    // `sample` of the Lists actions: the Base64 of a connection string to the SQL Server stand-in. Its pool holds
+    // one connection, so an action that leaves its connection open makes the next call time out.
     public static string Sample(string database) =>
-        Convert.ToBase64String(Encoding.UTF8.GetBytes($"Server=127.0.0.1,1433;Database={database};User Id=sa;Password=x"));
+        Convert.ToBase64String(Encoding.UTF8.GetBytes($"Server=127.0.0.1,1433;Database={database};User Id=sa;Password=x;Max Pool Size=1;Connect Timeout=3"));
 
     public static string[] Column(JsonElement rows, string name) => rows.EnumerateArray().Select(r => r.GetProperty(name).ToString()).ToArray();
 }
