@@ -7,9 +7,7 @@ public class EncryptDecrypt
     {
         string encrypted = string.Empty;
 
-        byte[] encode = new byte[strpwd.Length];
-  
-        encode = Encoding.UTF8.GetBytes(strpwd);
+        byte[] encode = Encoding.UTF8.GetBytes(strpwd);
         encrypted = Convert.ToBase64String(encode);
         return encrypted;
     }

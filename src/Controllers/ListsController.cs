@@ -360,7 +360,7 @@ namespace CQL.Controllers
                 SqlDataAdapter da = new SqlDataAdapter(sqlcmd);
                 DataSet ds = new DataSet();
                 DataTable dss = new DataTable();
-                int irw = da.Fill(ds);
+                da.Fill(ds);
 
                 DataTable statusMessage = new DataTable();
                 statusMessage.Columns.Add("status", System.Type.GetType("System.String"));

@@ -20,13 +20,12 @@ namespace CQL.Controllers
             string Conn_Str = string.Empty;
             Conn_Str = ConfigurationManager.AppSettings["conn"];
             using SqlConnection con = new SqlConnection(Conn_Str);
-            SqlCommand cmd = new SqlCommand();
             if ((con.State == System.Data.ConnectionState.Closed))
             {
                 con.Open();
             }
 
-            cmd = new SqlCommand("SPR_Login_Logout", con);
+            SqlCommand cmd = new SqlCommand("SPR_Login_Logout", con);
             cmd.CommandType = CommandType.StoredProcedure;
             cmd.Parameters.AddWithValue("@Flag", "LOGIN");
             cmd.Parameters.AddWithValue("@LoginID", email);
@@ -70,13 +69,12 @@ namespace CQL.Controllers
             string Conn_Str = string.Empty;
             Conn_Str = ConfigurationManager.AppSettings["conn"];
             using SqlConnection con = new SqlConnection(Conn_Str);
-            SqlCommand cmd = new SqlCommand();
             if ((con.State == System.Data.ConnectionState.Closed))
             {
                 con.Open();
             }
 
-            cmd = new SqlCommand("SPR_IU_Login_Trail", con);
+            SqlCommand cmd = new SqlCommand("SPR_IU_Login_Trail", con);
             cmd.CommandType = CommandType.StoredProcedure;
             cmd.Parameters.AddWithValue("@flag", "signout");
             cmd.Parameters.AddWithValue("@LOGINxp_USERm_ID", LOGINxp_USERm_ID);
@@ -176,13 +174,12 @@ namespace CQL.Controllers
             string Conn_Str = string.Empty;
             Conn_Str = ConfigurationManager.AppSettings["conn"];
             using SqlConnection con = new SqlConnection(Conn_Str);
-            SqlCommand cmd = new SqlCommand();
             if ((con.State == System.Data.ConnectionState.Closed))
             {
                 con.Open();
             }
 
-            cmd = new SqlCommand("SPR_IU_M_User", con);
+            SqlCommand cmd = new SqlCommand("SPR_IU_M_User", con);
             cmd.CommandType = CommandType.StoredProcedure;
             cmd.Parameters.AddWithValue("@Flag", "VerifyCode");
             cmd.Parameters.AddWithValue("@USERVRImc2_CODE", vcode);
@@ -225,13 +222,12 @@ namespace CQL.Controllers
             string Conn_Str = string.Empty;
             Conn_Str = ConfigurationManager.AppSettings["conn"];
             using SqlConnection con = new SqlConnection(Conn_Str);
-            SqlCommand cmd = new SqlCommand();
             if ((con.State == System.Data.ConnectionState.Closed))
             {
                 con.Open();
             }
 
-            cmd = new SqlCommand("SPR_IU_M_User", con);
+            SqlCommand cmd = new SqlCommand("SPR_IU_M_User", con);
             cmd.CommandType = CommandType.StoredProcedure;
             cmd.Parameters.AddWithValue("@Flag", "SaveConnection");
             cmd.Parameters.AddWithValue("@Host", Host);
@@ -276,13 +272,12 @@ namespace CQL.Controllers
             string Conn_Str = string.Empty;
             Conn_Str = ConfigurationManager.AppSettings["conn"];
             using SqlConnection con = new SqlConnection(Conn_Str);
-            SqlCommand cmd = new SqlCommand();
             if ((con.State == System.Data.ConnectionState.Closed))
             {
                 con.Open();
             }
 
-            cmd = new SqlCommand("SPR_FE_M_User", con);
+            SqlCommand cmd = new SqlCommand("SPR_FE_M_User", con);
             cmd.CommandType = CommandType.StoredProcedure;
             cmd.Parameters.AddWithValue("@Flag", "GetExsistingConnList");
             cmd.Parameters.AddWithValue("@USERm_ID", USERm_ID);
@@ -381,13 +376,12 @@ namespace CQL.Controllers
             string Conn_Str = string.Empty;
             Conn_Str = ConfigurationManager.AppSettings["conn"];
             using SqlConnection con = new SqlConnection(Conn_Str);
-            SqlCommand cmd = new SqlCommand();
             if ((con.State == System.Data.ConnectionState.Closed))
             {
                 con.Open();
             }
 
-            cmd = new SqlCommand("SPR_IU_M_User", con);
+            SqlCommand cmd = new SqlCommand("SPR_IU_M_User", con);
             cmd.CommandType = CommandType.StoredProcedure;
             cmd.Parameters.AddWithValue("@Flag", "SendVerificationCode");
             cmd.Parameters.AddWithValue("@USERm_EmailID", EmailID);
@@ -430,13 +424,12 @@ namespace CQL.Controllers
             string Conn_Str = string.Empty;
             Conn_Str = ConfigurationManager.AppSettings["conn"];
             using SqlConnection con = new SqlConnection(Conn_Str);
-            SqlCommand cmd = new SqlCommand();
             if ((con.State == System.Data.ConnectionState.Closed))
             {
                 con.Open();
             }
 
-            cmd = new SqlCommand("SPR_IU_M_User", con);
+            SqlCommand cmd = new SqlCommand("SPR_IU_M_User", con);
             cmd.CommandType = CommandType.StoredProcedure;
             cmd.Parameters.AddWithValue("@Flag", "ForgotPassword");
             cmd.Parameters.AddWithValue("@USERm_EmailID", EmailID);
